@@ -54,9 +54,9 @@ def resolve():
     # SQL Server Resolution Protocol: `.\sqldev01` asks here for the instance's TCP port.
     udp = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
     udp.bind(('127.0.0.1', 1434))
+    info = b'ServerName;%s;InstanceName;SQLDEV01;IsClustered;No;Version;15.0.2000.5;tcp;1433;;' % socket.gethostname().encode()
     while True:
         peer = udp.recvfrom(256)[1]
-        info = b'ServerName;%s;InstanceName;SQLDEV01;IsClustered;No;Version;15.0.2000.5;tcp;1433;;' % socket.gethostname().encode()
         udp.sendto(b'\x05' + struct.pack('<H', len(info)) + info, peer)
 
 threading.Thread(target=resolve, daemon=True).start()
